@@ -35,6 +35,7 @@ namespace LoTWUpload
         static string encPassword;     //encoded
         static string adifPath;        // path ADI-file
         static string adifData;
+        static UdpClient udpReceiver;  // UDP-Empfang, wird bei Stop geschlossen
 
         static bool started = false;
         static bool error = false;
@@ -230,6 +231,7 @@ namespace LoTWUpload
             {
                 started = false;
                 error = false;
+                udpReceiver?.Close();
                 Btn_Start.Content = "Start";
                 Btn_Start.Foreground = Brushes.Black;
                 Tbox_Info.Text = "Ready to Start";
@@ -239,6 +241,7 @@ namespace LoTWUpload
             else if (started)
             {
                 started = false;
+                udpReceiver?.Close();
                 Btn_Start.Content = "Start";
                 Btn_Start.Foreground = Brushes.Black;
                 Tbox_Info.Text = "Ready to Start";
@@ -251,7 +254,7 @@ namespace LoTWUpload
         {
             Task.Run(async () =>
             {
-                using (UdpClient udpClient = new UdpClient(Int32.Parse(listenPort)))
+                using (UdpClient udpClient = udpReceiver = new UdpClient(Int32.Parse(listenPort)))
                 {
                     while (!error)
                     {
@@ -271,7 +274,15 @@ namespace LoTWUpload
                         PauseOnSuccess();
                     }
                 }
-            });
+            }).ContinueWith(task =>
+            {
+                // Stop schliesst den Empfang (ObjectDisposedException), andere Fehler anzeigen
+                if (task.Exception.InnerException is ObjectDisposedException)
+                    return;
+                Tbox_Info.Text = "UDP-Port " + listenPort + " : " + task.Exception.InnerException.Message;
+                Tbox_Info.Foreground = Brushes.Red;
+                error = true;
+            }, System.Threading.CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.FromCurrentSynchronizationContext());
         }
 
         // Pause nach Empfang, danach Anzeige zurücksetzen
@@ -282,6 +293,8 @@ namespace LoTWUpload
             // Anzeige im UI-Thread zurücksetzen
             Dispatcher.BeginInvoke((Action)(async () =>
             {
+                if (!started)
+                    return;
                 Tbox_Info.Foreground = Brushes.Black;
                 Tbox_Info.Text = "Waiting for UDP-Port : " + listenPort;
                 Tbox_Adif.Foreground = Brushes.Gray;
