@@ -417,7 +417,7 @@ namespace LoTWUpload
             while (!proc.WaitForExit(1000))
             {
             }
-            if (proc.ExitCode > 0)
+            if (proc.ExitCode != 0)
             {
                 Tbox_Info.Text = string.Format("TQSL-Process exit code : {0}", proc.ExitCode);
                 Tbox_Info.Foreground = Brushes.Red;
