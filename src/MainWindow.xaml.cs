@@ -466,23 +466,17 @@ namespace LoTWUpload
         {
             try
             {
-                string ToReturn = "";
-                string publickey = "KEYPLCH1";
-                string privatekey = "IVPLCH01";
-                byte[] privatekeyByte = { };
-                privatekeyByte = Encoding.UTF8.GetBytes(privatekey);
-                byte[] publickeybyte = { };
-                publickeybyte = Encoding.UTF8.GetBytes(publickey);
-                byte[] inputfilebyteArray = Encoding.UTF8.GetBytes(textToEncrypt);
+                byte[] keyBytes = Encoding.UTF8.GetBytes("KEYPLCH1");
+                byte[] ivBytes = Encoding.UTF8.GetBytes("IVPLCH01");
+                byte[] inputbyteArray = Encoding.UTF8.GetBytes(textToEncrypt);
                 using (DESCryptoServiceProvider des = new DESCryptoServiceProvider())
                 {
                     MemoryStream ms = new MemoryStream();
-                    CryptoStream cs = new CryptoStream(ms, des.CreateEncryptor(publickeybyte, privatekeyByte), CryptoStreamMode.Write);
-                    cs.Write(inputfilebyteArray, 0, inputfilebyteArray.Length);
+                    CryptoStream cs = new CryptoStream(ms, des.CreateEncryptor(keyBytes, ivBytes), CryptoStreamMode.Write);
+                    cs.Write(inputbyteArray, 0, inputbyteArray.Length);
                     cs.FlushFinalBlock();
-                    ToReturn = Convert.ToBase64String(ms.ToArray());
+                    return Convert.ToBase64String(ms.ToArray());
                 }
-                return ToReturn;
             }
             catch (Exception ex)
             {
@@ -496,26 +490,17 @@ namespace LoTWUpload
         {
             try
             {
-                string ToReturn = "";
-                string publickey = "KEYPLCH1";
-                string privatekey = "IVPLCH01";
-                byte[] privatekeyByte = { };
-                privatekeyByte = Encoding.UTF8.GetBytes(privatekey);
-                byte[] publickeybyte = { };
-                publickeybyte = Encoding.UTF8.GetBytes(publickey);
-                MemoryStream ms = null;
-                byte[] inputbyteArray = new byte[textToDecrypt.Replace(" ", "+").Length];
-                inputbyteArray = Convert.FromBase64String(textToDecrypt.Replace(" ", "+"));
+                byte[] keyBytes = Encoding.UTF8.GetBytes("KEYPLCH1");
+                byte[] ivBytes = Encoding.UTF8.GetBytes("IVPLCH01");
+                byte[] inputbyteArray = Convert.FromBase64String(textToDecrypt.Replace(" ", "+"));
                 using (DESCryptoServiceProvider des = new DESCryptoServiceProvider())
                 {
-                    ms = new MemoryStream();
-                    CryptoStream cs = new CryptoStream(ms, des.CreateDecryptor(publickeybyte, privatekeyByte), CryptoStreamMode.Write);
+                    MemoryStream ms = new MemoryStream();
+                    CryptoStream cs = new CryptoStream(ms, des.CreateDecryptor(keyBytes, ivBytes), CryptoStreamMode.Write);
                     cs.Write(inputbyteArray, 0, inputbyteArray.Length);
                     cs.FlushFinalBlock();
-                    Encoding encoding = Encoding.UTF8;
-                    ToReturn = encoding.GetString(ms.ToArray());
+                    return Encoding.UTF8.GetString(ms.ToArray());
                 }
-                return ToReturn;
             }
             catch (Exception ex)
             {
