@@ -330,7 +330,7 @@ namespace LoTWUpload
             {
                 BlurRadius = 5,
                 ShadowDepth = 0,
-                Color = new Color { A = 255, R = 255, G = 182, B = 193 }  // lightpink
+                Color = Colors.LightPink
             };
             var icon = new Image
             {
@@ -357,7 +357,7 @@ namespace LoTWUpload
             {
                 BlurRadius = 10,
                 ShadowDepth = 5,
-                Color = new Color { A = 255, R = 0, G = 0, B = 139 }  // darkblue
+                Color = Colors.DarkBlue
             };
             var icon = new Image
             {
