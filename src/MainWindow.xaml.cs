@@ -46,7 +46,7 @@ namespace LoTWUpload
             // wenn die Datei tqsl.xml fehlt
             InitializeComponent();
             XmlRead();
-            CheckAdfifData();
+            CheckAdifData();
             Main_Window.Title = version;
             if (string.IsNullOrEmpty(listenPort) || string.IsNullOrEmpty(tqslPath) || string.IsNullOrEmpty(stationLocation) || string.IsNullOrEmpty(passWord))
             {
@@ -132,7 +132,7 @@ namespace LoTWUpload
         }
 
         // Verzeichnis der ADIF-Datei festlegen
-        private static void CheckAdfifData()
+        private static void CheckAdifData()
         {
             adifPath = Directory.GetCurrentDirectory();
         }
@@ -160,27 +160,27 @@ namespace LoTWUpload
         private void Btn_Save_Click(object sender, RoutedEventArgs e)
         {
             Lbl_Pwd.Content = "";
-            string sampleFile = "tqsl.xml";
+            string settingsFile = "tqsl.xml";
             XmlDocument doc = new XmlDocument();
-            doc.Load(sampleFile);
+            doc.Load(settingsFile);
 
             XmlElement root = doc.DocumentElement;
             foreach (XmlNode node in root.SelectNodes("listenPort"))
             {
                 node.InnerText = Tbox_UdpPort.Text;
-                doc.Save(sampleFile);
+                doc.Save(settingsFile);
                 listenPort = Tbox_UdpPort.Text;
             }
             foreach (XmlNode node in root.SelectNodes("tqslPath"))
             {
                 node.InnerText = Tbox_Tqsl.Text;
-                doc.Save(sampleFile);
+                doc.Save(settingsFile);
                 tqslPath = Tbox_Tqsl.Text;
             }
             foreach (XmlNode node in root.SelectNodes("stationLocation"))
             {
                 node.InnerText = Tbox_StationLocation.Text;
-                doc.Save(sampleFile);
+                doc.Save(settingsFile);
                 stationLocation = Tbox_StationLocation.Text;
             }
             // Passwortänderung erkannt ...
@@ -199,7 +199,7 @@ namespace LoTWUpload
             foreach (XmlNode node in root.SelectNodes("passWord"))
             {
                 node.InnerText = Encrypt(Pwd_Password.Password);
-                doc.Save(sampleFile);
+                doc.Save(settingsFile);
                 passWord = Pwd_Password.Password;
             }
             Lbl_Pwd.Foreground = Brushes.Black;
