@@ -88,7 +88,7 @@ namespace LoTWUpload
                             MessageBox.Show(Path.GetFullPath("tqsl.xml") + "\none or more Settings data are empty !\npress OK and update Settings", "Error!");
                             return;
                         }
-                        switch (Reader.Name.ToString())
+                        switch (Reader.Name)
                         {
                             case "listenPort":
                                 listenPort = Reader.ReadString();
@@ -291,7 +291,7 @@ namespace LoTWUpload
             // Pause
             System.Threading.Thread.Sleep(5000);
             // Anzeige im UI-Thread zurücksetzen
-            Dispatcher.BeginInvoke((Action)(async () =>
+            Dispatcher.BeginInvoke((Action)(() =>
             {
                 if (!started)
                     return;
